@@ -9,5 +9,6 @@ namespace conlib
         Coord GetCharPosition(int idx);
         Coord Measure();
         Coord Draw(ITextRenderTarget target, Coord c);
+        Coord Draw(ITextRenderTarget target);
     }
 }

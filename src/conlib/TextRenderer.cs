@@ -57,6 +57,10 @@ namespace conlib
         {
             return DrawTextWorker(target, pos, -1);
         }
+        public Coord Draw(ITextRenderTarget target)
+        {
+            return DrawTextWorker(target, new Coord(), -1);
+        }
         public Coord GetCharPosition(int index)
         {
             return DrawTextWorker(NullTarget, new Coord(), index);

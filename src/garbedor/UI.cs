@@ -217,12 +217,12 @@ namespace garbedor
         public override string ReadLine()
         {
             // Reads from the process console, not from the terminal's input queue.
-            return Console.ReadLine();
+            return System.Console.ReadLine();
         }
 
         public override SecureString ReadLineAsSecureString()
         {
-            string line = Console.ReadLine();
+            string line = System.Console.ReadLine();
             var str = new SecureString();
             for (int i = 0; i < line.Length; i++)
             {
@@ -260,22 +260,22 @@ namespace garbedor
         {
             // Error and debug lines are red, and verbose and warning lines yellow. Both use the
             // process console's background colour, not the terminal's.
-            _TextTerm.WriteLine(s.Attr(ConsoleColor.Red, Console.BackgroundColor), value);
+            _TextTerm.WriteLine(s.Attr(ConsoleColor.Red, System.Console.BackgroundColor), value);
         }
 
         public override void WriteDebugLine(string value)
         {
-            _TextTerm.WriteLine(s.Attr(ConsoleColor.Red, Console.BackgroundColor), value);
+            _TextTerm.WriteLine(s.Attr(ConsoleColor.Red, System.Console.BackgroundColor), value);
         }
 
         public override void WriteVerboseLine(string value)
         {
-            _TextTerm.WriteLine(s.Attr(ConsoleColor.Yellow, Console.BackgroundColor), value);
+            _TextTerm.WriteLine(s.Attr(ConsoleColor.Yellow, System.Console.BackgroundColor), value);
         }
 
         public override void WriteWarningLine(string value)
         {
-            _TextTerm.WriteLine(s.Attr(ConsoleColor.Yellow, Console.BackgroundColor), value);
+            _TextTerm.WriteLine(s.Attr(ConsoleColor.Yellow, System.Console.BackgroundColor), value);
         }
 
         /// <summary>
