@@ -235,6 +235,14 @@ namespace garbedor
 
                 if (result.Failure != null)
                     Trace.WriteLine(string.Format("command {0} failed", task.Commands[0]));
+                // PowerShell hands a hosted pipeline's errors to nobody: the user's are shown here.
+                if (task.UserTask)
+                {
+                    foreach (var error in result.Errors)
+                        _UI.WriteErrorLine(error.ToString());
+                    if (result.Failure != null)
+                        _UI.WriteErrorLine(result.Failure.Message);
+                }
                 // User tasks complete after the prompt redraw, with the command's own state. Other
                 // tasks, and any task while closing, complete directly.
                 if (task.UserTask && !IsClosing)
