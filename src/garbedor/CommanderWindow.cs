@@ -95,6 +95,14 @@ namespace garbedor
             base.UpdateLayout();
         }
 
+        /// <summary>
+        /// Predictions for the panels' filter boxes.
+        /// </summary>
+        public IInputPredictionQuery InputPrediction
+        {
+            set { _Left.InputPrediction = value; _Right.InputPrediction = value; }
+        }
+
         public string FocusDirectory
         {
             get
@@ -147,7 +155,9 @@ namespace garbedor
 
         private void ExecuteMove()
         {
-            
+            var srcItems = _Focus.SelectedItems;
+
+            ExecuteFileCommand(srcItems, string.Format("Move-Item -Path {{0}} -Dest {0} -Verbose", QuoteArgument(Other.Dir).Replace("{", "{{").Replace("}", "}}")));
         }
 
         private void ExecuteDelete()
@@ -180,9 +190,9 @@ namespace garbedor
 
             if (nrItems == 1)
             {
-                // For a single item, the placeholder becomes a script block that joins the focused
+                // For a single item, the placeholder becomes an expression that joins the focused
                 // directory with that one name.
-                var command = string.Format(commandFormat, string.Format("{{Join-Path {0} {1}}}", QuoteArgument(_Focus.Dir), itemList));
+                var command = string.Format(commandFormat, string.Format("(Join-Path {0} {1})", QuoteArgument(_Focus.Dir), itemList));
                 _TextTerm.WriteLine(command);
 
                 var task = _Host.CreateTask(command);

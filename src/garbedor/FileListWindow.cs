@@ -90,6 +90,7 @@ namespace garbedor
         string _Dir;
         ListView _ListWindow;
         EditWindow _FilterWindow = null;
+        public IInputPredictionQuery InputPrediction;
 
         public FileListWindow(IWindowManager wm, SmallRect rect)
             : base(wm, rect)
@@ -166,7 +167,7 @@ namespace garbedor
                 {
                     // The filter box takes the bottom inner row of the client area, over the last
                     // row of the list.
-                    _FilterWindow = new EditWindow(this.WinMan, new SmallRect(1, (short)(this._rcClient.H - 1), (short)(this._rcClient.W - 2), 1));
+                    _FilterWindow = new EditWindow(this.WinMan, new SmallRect(1, (short)(this._rcClient.H - 1), (short)(this._rcClient.W - 2), 1)) { InputPrediction = InputPrediction };
                     _FilterWindow.OnUserTextChanged += () => UpdateFilter(_FilterWindow.DisplayText);
                 }
                 else
@@ -204,6 +205,8 @@ namespace garbedor
         public override void UpdateLayout()
         {
             _ListWindow.UpdateLayout();
+            if (_FilterWindow != null)
+                _FilterWindow.UpdateLayout();
         }
 
         public event Action OnDirChanged;
@@ -234,6 +237,9 @@ namespace garbedor
 
         private void UpdateFilter(string filter)
         {
+            // Names that contain the text; an empty box lists everything.
+            _Filter = "*" + filter + "*";
+            OpenDirectory(_Dir);
         }
 
         private void OpenDirectory(string dir)

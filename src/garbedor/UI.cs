@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Management.Automation;
 using System.Management.Automation.Host;
 using System.Security;
+using System.Text;
 using conlib;
 using s = conlib.StockObjects;
 
@@ -146,6 +147,45 @@ namespace garbedor
             return results;
         }
 
+        /// <summary>
+        /// Lists the choices with their hot keys and the default, then reads a line until it names
+        /// a choice by label or hot key, ignoring case; an empty line takes the default.
+        /// </summary>
+        public int ShowChoice(string caption, string message, Collection<ChoiceDescription> choices, int defaultChoice)
+        {
+            if (!string.IsNullOrEmpty(caption))
+                _TextTerm.WriteLine(caption);
+            if (!string.IsNullOrEmpty(message))
+                _TextTerm.WriteLine(message);
+
+            var keys = new string[choices.Count];
+            var labels = new string[choices.Count];
+            var line = new StringBuilder();
+            for (int i = 0; i < choices.Count; i++)
+            {
+                // "&Yes" has the hot key Y.
+                int amp = choices[i].Label.IndexOf('&');
+                labels[i] = choices[i].Label.Replace("&", "");
+                keys[i] = amp >= 0 && amp + 1 < choices[i].Label.Length ? choices[i].Label.Substring(amp + 1, 1).ToUpper() : labels[i];
+                line.AppendFormat("[{0}] {1}  ", keys[i], labels[i]);
+            }
+            if (defaultChoice >= 0 && defaultChoice < choices.Count)
+                line.AppendFormat("(default is \"{0}\")", keys[defaultChoice]);
+
+            while (true)
+            {
+                _TextTerm.Write(line + ": ");
+                string input = ReadLine().Trim();
+                if (input.Length == 0 && defaultChoice >= 0 && defaultChoice < choices.Count)
+                    return defaultChoice;
+                for (int i = 0; i < choices.Count; i++)
+                {
+                    if (string.Compare(input, keys[i], true) == 0 || string.Compare(input, labels[i], true) == 0)
+                        return i;
+                }
+            }
+        }
+
         private string ReadLine()
         {
             // The previous key handler is restored after the read, so the caller's focus is
@@ -198,7 +238,8 @@ namespace garbedor
         public override int PromptForChoice(string caption, string message, Collection<ChoiceDescription> choices,
                                             int defaultChoice)
         {
-            throw new NotImplementedException();
+            var view = new PromptView(_TextTerm, _InputQueue);
+            return view.ShowChoice(caption, message, choices, defaultChoice);
         }
 
         public override PSCredential PromptForCredential(string caption, string message, string userName,

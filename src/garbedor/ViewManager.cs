@@ -251,6 +251,7 @@ namespace garbedor
                     _Commander = new CommanderWindow(this, new SmallRect(0, 0, _WindowSize.X, (short)(_UIScreen.Window.Bottom / 2)), _Host, _TextTerm)
                     {
                         Visible = false,
+                        InputPrediction = _Input.Edit.InputPrediction,
                     };
 
                     _Commander.OnFocusDirectoryChanged += () =>

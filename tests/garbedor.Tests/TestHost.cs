@@ -14,13 +14,14 @@ namespace garbedor.Tests
         public readonly string Dir = Directory.CreateTempSubdirectory("garbedor").FullName;
         public readonly MemoryTextTerminal Text = new MemoryTextTerminal(120, 10000);
         public readonly MemoryTextTerminal Prompt = new MemoryTextTerminal(120, 100);
+        public readonly InputQueue Queue = new InputQueue();
         public readonly CommandHistory History;
         public readonly ZHost Host;
 
         public TestHost()
         {
             History = new CommandHistory(HistoryFile);
-            Host = new ZHost(History, Text, Prompt, new InputQueue());
+            Host = new ZHost(History, Text, Prompt, Queue);
         }
 
         public string HistoryFile
