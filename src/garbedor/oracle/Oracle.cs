@@ -145,6 +145,7 @@ namespace garbedor.oracle
     {
         private ZHost _Host;
         private HistoryOracle _HistoryOracle;
+        private ChangeDirectoryOracle _CdOracle;
 
         public delegate void ComputeHandler(IEnumerable<PredictionItem> items);
 
@@ -152,6 +153,7 @@ namespace garbedor.oracle
         {
             this._Host = host;
             this._HistoryOracle = new HistoryOracle(history);
+            this._CdOracle = new ChangeDirectoryOracle(history);
         }
 
         public Task<IEnumerable<PredictionItem>> Compute(Context ctx, CancellationToken cancelToken, bool debugOut)
@@ -161,6 +163,10 @@ namespace garbedor.oracle
             // computed synchronously before the shell query starts.
             var historyItems = this._HistoryOracle.Compute(ctx, 5, debugOut);
             var combinedRes = (IEnumerable<PredictionItem>)historyItems;
+            // cd targets from the history; null when the command is not cd.
+            var cdItems = this._CdOracle.Compute(ctx, 5, debugOut);
+            if (cdItems != null)
+                combinedRes = combinedRes.Merge(cdItems, (v1, v2) => { return -v1.Probability.CompareTo(v2.Probability); });
 
                 var task = _Host.CreateTask("Get-CompletionResult " + QuoteArgument(ctx.UserInput));
                 // Internal helper pipeline: it is kept out of the user's history and its output is
