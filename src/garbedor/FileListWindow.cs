@@ -237,7 +237,10 @@ namespace garbedor
 
         private void UpdateFilter(string filter)
         {
-            // Names that contain the text; an empty box lists everything.
+            // Names that contain the text; an empty box lists everything. No name holds a path
+            // separator, which the listing would take for a folder: such text leaves the list.
+            if (filter.IndexOf(Path.DirectorySeparatorChar) >= 0 || filter.IndexOf(Path.AltDirectorySeparatorChar) >= 0)
+                return;
             _Filter = "*" + filter + "*";
             OpenDirectory(_Dir);
         }
