@@ -10,7 +10,8 @@
  *   what they write to 2 in the original buffer, as with the console handles a child inherits.
  * - Keys from the terminal become KEY_EVENT records; a size change a WINDOW_BUFFER_SIZE_EVENT.
  * - At exit the terminal is given back as it was, and what was written to the original buffer
- *   is printed.
+ *   is printed. A crash aborts without running atexit: a small guard process, which passes on
+ *   what is written to 2, then gives the terminal back and prints that.
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -106,12 +107,11 @@ static DWORD g_in_mode = 7;
 static int g_tw = 80, g_th = 25;
 static int g_tty_in, g_tty_out, g_raw, g_started, g_restored;
 static struct termios g_orig_termios;
-static int g_term = 1, g_saved_err = 2, g_pipe_out = -1, g_pipe_err = -1, g_wake[2];
+static int g_term = 1, g_saved_err = 2, g_pipe_out = -1, g_pipe_err = -1, g_life = -1, g_wake[2];
 static STREAM g_stream_out, g_stream_err;
 static CHAR_INFO *g_shadow;
 static char *g_draw;
 static size_t g_ndraw, g_draw_cap;
-static struct sigaction g_old_abrt;
 
 /* ---- screen buffers ---- */
 
@@ -348,6 +348,7 @@ static void restore(void)
     if (!g_started || g_restored) return;
     drain();
     g_restored = 1;
+    write(g_life, "", 1);
     set_raw(0);
     if (g_tty_out) write(g_term, "\x1b[>4m\x1b[0m\x1b[?25h\x1b[?1049l", 24);
     dup2(g_term, 1);
@@ -376,13 +377,43 @@ static void on_exit_restore(void)
     pthread_mutex_unlock(&g_lock);
 }
 
-/* A crash aborts without running atexit: give the terminal back, then abort as before. */
-static void on_abort(int sig, siginfo_t *info, void *ctx)
+/* The guard process: passes what is written to 2 on to the program and keeps its last 64 KiB.
+   When the program ends without telling it (a crash), it gives the terminal back and prints
+   that. It only calls what is safe after a fork in a program with threads. */
+static void guard(int err, int fwd, int life)
 {
-    if (pthread_mutex_trylock(&g_lock) == 0) { restore(); pthread_mutex_unlock(&g_lock); }
-    sigaction(SIGABRT, &g_old_abrt, NULL);
-    if ((g_old_abrt.sa_flags & SA_SIGINFO) && g_old_abrt.sa_sigaction) g_old_abrt.sa_sigaction(sig, info, ctx);
-    else raise(sig);
+    static char tail[65536], buf[4096];
+    size_t used = 0;
+    int keep[] = { err, fwd, life, g_term }, from = 3;
+    for (int i = 0; i < 4; i++)
+        for (int j = i + 1; j < 4; j++)
+            if (keep[j] < keep[i]) { int t = keep[i]; keep[i] = keep[j]; keep[j] = t; }
+    for (int i = 0; i < 4; i++) { if (keep[i] > from) close_range((unsigned)from, (unsigned)keep[i] - 1, 0); from = keep[i] + 1; }
+    close_range((unsigned)from, ~0u, 0);
+    signal(SIGINT, SIG_IGN);
+    signal(SIGQUIT, SIG_IGN);
+    fcntl(fwd, F_SETFL, O_NONBLOCK);
+    struct pollfd fds[2] = { { err, POLLIN, 0 }, { life, POLLIN, 0 } };
+    for (;;) {
+        if (poll(fds, 2, -1) < 0) continue;
+        if (fds[0].revents) {
+            ssize_t n = read(err, buf, sizeof buf);
+            if (n <= 0) { fds[0].fd = -1; continue; }
+            write(fwd, buf, (size_t)n);
+            if (used + (size_t)n > sizeof tail) { memmove(tail, tail + n, used - (size_t)n); used -= (size_t)n; }
+            memcpy(tail + used, buf, (size_t)n);
+            used += (size_t)n;
+        } else if (fds[1].revents) {
+            if (read(life, buf, 1) > 0) _exit(0);
+            if (g_tty_in) tcsetattr(0, TCSANOW, &g_orig_termios);
+            if (g_tty_out) write(g_term, "\x1b[>4m\x1b[0m\x1b[?25h\x1b[?1049l", 24);
+            fcntl(err, F_SETFL, O_NONBLOCK);
+            ssize_t n;
+            write(g_term, tail, used);
+            while ((n = read(err, buf, sizeof buf)) > 0) write(g_term, buf, (size_t)n);
+            _exit(0);
+        }
+    }
 }
 
 static void terminal_size(int *w, int *h)
@@ -404,29 +435,31 @@ static void init(void)
 /* From here on descriptors 1 and 2 are pipes read into the buffers; the terminal is drawn on. */
 static void start(void)
 {
-    int out_pipe[2], err_pipe[2];
+    int out_pipe[2], err_pipe[2], fwd[2], life[2];
     g_started = 1;
     g_term = fcntl(1, F_DUPFD_CLOEXEC, 3);
     g_saved_err = fcntl(2, F_DUPFD_CLOEXEC, 3);
     pipe2(out_pipe, O_CLOEXEC);
     pipe2(err_pipe, O_CLOEXEC);
+    pipe2(fwd, O_CLOEXEC);
+    pipe2(life, O_CLOEXEC);
+    if (fork() == 0) guard(err_pipe[0], fwd[1], life[0]);
+    close(err_pipe[0]);
+    close(fwd[1]);
+    close(life[0]);
+    g_life = life[1];
     dup2(out_pipe[1], 1);
     dup2(err_pipe[1], 2);
     close(out_pipe[1]);
     close(err_pipe[1]);
     g_pipe_out = out_pipe[0];
-    g_pipe_err = err_pipe[0];
+    g_pipe_err = fwd[0];
     fcntl(g_pipe_out, F_SETFL, O_NONBLOCK);
     fcntl(g_pipe_err, F_SETFL, O_NONBLOCK);
     pthread_t t;
     pthread_create(&t, NULL, pipe_reader, NULL);
     pthread_detach(t);
     atexit(on_exit_restore);
-    struct sigaction sa;
-    memset(&sa, 0, sizeof sa);
-    sa.sa_sigaction = on_abort;
-    sa.sa_flags = SA_SIGINFO;
-    sigaction(SIGABRT, &sa, &g_old_abrt);
     if (g_tty_out) write(g_term, "\x1b[?1049h\x1b[>4;1m\x1b[2J", 19);
     invalidate();
 }
