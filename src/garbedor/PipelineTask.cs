@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Management.Automation;
@@ -124,43 +125,52 @@ namespace garbedor
                 _pipeline.Commands.Add(_DefaultOutputCommand);
             }
 
-            // The handler is attached before Invoke so the completion state is not missed.
-            _pipeline.StateChanged += (object sender, PipelineStateEventArgs e) =>
-                                  OnPipelineStateChanged((Pipeline)sender, e);
+            // The handler is attached before Invoke so the completion state is not missed. A
+            // remote pipeline's Invoke keeps the output for itself, so that task completes after.
+            if (!_RunSpace.RunspaceIsRemote)
+                _pipeline.StateChanged += (object sender, PipelineStateEventArgs e) =>
+                                  OnPipelineStateChanged((Pipeline)sender, e.PipelineStateInfo, null);
 
+            Collection<PSObject> output = null;
             try
             {
                 // Invoke is synchronous. Null Input is replaced by an empty array.
-                _pipeline.Invoke((Input != null) ? Input : EmptyArray);
+                output = _pipeline.Invoke((Input != null) ? Input : EmptyArray);
             }
             catch (Exception)
             {
             }
+
+            if (_RunSpace.RunspaceIsRemote)
+                OnPipelineStateChanged(_pipeline, _pipeline.PipelineStateInfo, output);
         }
 
 
-        private void OnPipelineStateChanged(Pipeline pipeline, PipelineStateEventArgs e)
+        private void OnPipelineStateChanged(Pipeline pipeline, PipelineStateInfo stateInfo, Collection<PSObject> output)
         {
             // Only terminal states are handled; intermediate state changes are ignored.
-            if (!PipelineHelper.IsDone(e.PipelineStateInfo))
+            if (!PipelineHelper.IsDone(stateInfo))
                 return;
 
             Trace.WriteLine("CommandRunner: Pipeline is Done");
 
             // Notify stop reason
-            var error = e.PipelineStateInfo.Reason;
+            var error = stateInfo.Reason;
 
-            // Handle all errors
-            var errs = pipeline.Error.ReadToEnd();
+            // Handle all errors; a remote pipeline's readers only hand over what they hold, which
+            // at this point is everything.
+            var errs = _RunSpace.RunspaceIsRemote ? pipeline.Error.NonBlockingRead() : pipeline.Error.ReadToEnd();
 
             // Handle all outputs
-            var objs = pipeline.Output.ReadToEnd();
+            var objs = _RunSpace.RunspaceIsRemote ? output : pipeline.Output.ReadToEnd();
 
-            // Ask powershell, if everythings seemed to work out
-            var errFlag = _RunSpace.SessionStateProxy.PSVariable.Get("?");
+            // Ask powershell, if everythings seemed to work out. A remote runspace offers no
+            // session state here: there it worked out if it completed without errors.
+            var status = _RunSpace.RunspaceIsRemote ? stateInfo.State == PipelineState.Completed && errs.Count == 0
+                                                    : (bool)_RunSpace.SessionStateProxy.PSVariable.Get("?").Value;
 
             if (OnComplete != null)
-                OnComplete(new PipelineExecutionResult(objs, errs, error, e.PipelineStateInfo.State, (bool)errFlag.Value));
+                OnComplete(new PipelineExecutionResult(objs, errs, error, stateInfo.State, status));
         }
 
         /// <summary>
