@@ -390,8 +390,11 @@ static void guard(int err, int fwd, int life)
             if (keep[j] < keep[i]) { int t = keep[i]; keep[i] = keep[j]; keep[j] = t; }
     for (int i = 0; i < 4; i++) { if (keep[i] > from) close_range((unsigned)from, (unsigned)keep[i] - 1, 0); from = keep[i] + 1; }
     close_range((unsigned)from, ~0u, 0);
+    /* The runtime's handlers write to its own pipes, which are closed here. */
+    for (int sig = 1; sig < NSIG; sig++) signal(sig, SIG_DFL);
     signal(SIGINT, SIG_IGN);
     signal(SIGQUIT, SIG_IGN);
+    signal(SIGPIPE, SIG_IGN);
     fcntl(fwd, F_SETFL, O_NONBLOCK);
     struct pollfd fds[2] = { { err, POLLIN, 0 }, { life, POLLIN, 0 } };
     for (;;) {
