@@ -172,11 +172,12 @@ namespace garbedor
             if (IsRealCommand(e))
             {
                 // The first real command only records its directory. A later real command in a
-                // different directory gets a pseudo cd entry ahead of it.
+                // different directory than the last one gets a pseudo cd entry ahead of it.
                 if (_LastRealCommandDir == null)
                     _LastRealCommandDir = e.TargetDir;
                 else if (_LastRealCommandDir.CompareTo(e.TargetDir) != 0)
                     AddPseudoChangeDirectoryCommand(e.TargetDir);
+                _LastRealCommandDir = e.TargetDir;
             }
              
             // add real command
