@@ -300,11 +300,13 @@ namespace conlib
                 return;
             }
 
-            // Restores text and cursor only; selection and commit point are left as they are.
+            // Restores text and cursor; the commit point follows the restored user text, so the
+            // next edit does not take the display text for new data. The selection is left as is.
             var ue = _UndoStack.Pop();
             _UserText = ue.UserText;
             _DisplayText = ue.DisplayText;
             _nCursor = ue.Cursor;
+            _nCommit = _UserText.Length;
         }
         /// <summary>
         /// Clear undo data stack.
