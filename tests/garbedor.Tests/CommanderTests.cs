@@ -12,48 +12,10 @@ namespace garbedor.Tests
     public class CommanderTests
     {
         /// <summary>
-        /// Runs what the windows post when the test pumps it; painting is done by the test.
-        /// </summary>
-        class WindowManager : IWindowManager
-        {
-            readonly Queue<Action> _Posted = new Queue<Action>();
-
-            public void Post(Action h)
-            {
-                lock (_Posted)
-                    _Posted.Enqueue(h);
-            }
-
-            public void InvalidateWindow(Window invWnd)
-            {
-            }
-
-            public void Pump()
-            {
-                while (true)
-                {
-                    Action h;
-                    lock (_Posted)
-                    {
-                        if (_Posted.Count == 0)
-                            return;
-                        h = _Posted.Dequeue();
-                    }
-                    h();
-                }
-            }
-        }
-
-        static ConsoleKeyInfo Key(ConsoleKey key, bool shift = false, bool control = false, char c = '\0')
-        {
-            return new ConsoleKeyInfo(c, key, shift, false, control);
-        }
-
-        /// <summary>
         /// A commander as ViewManager makes it, its left panel on the target folder and the
         /// focused right panel on a folder of files, the first file after ".." selected.
         /// </summary>
-        static CommanderWindow Open(TestHost t, WindowManager wm, string source, string target)
+        static CommanderWindow Open(TestHost t, TestWindowManager wm, string source, string target)
         {
             var commander = new CommanderWindow(wm, new SmallRect(0, 0, 120, 17), t.Host, t.Text)
             {
@@ -62,10 +24,10 @@ namespace garbedor.Tests
             wm.Pump();
             commander.UpdateLayout();
             commander.Navigate(target);
-            commander.OnKey(Key(ConsoleKey.Tab));
+            commander.OnKey(TestHost.Key(ConsoleKey.Tab));
             commander.Navigate(source);
-            commander.OnKey(Key(ConsoleKey.DownArrow));
-            commander.OnKey(Key(ConsoleKey.DownArrow, shift: true));
+            commander.OnKey(TestHost.Key(ConsoleKey.DownArrow));
+            commander.OnKey(TestHost.Key(ConsoleKey.DownArrow, shift: true));
             wm.Pump();
             return commander;
         }
@@ -78,11 +40,26 @@ namespace garbedor.Tests
             return dir;
         }
 
-        static void WaitFor(Func<bool> condition)
+        [Fact]
+        public void EnterOpensTheFolderUnderTheCursorAndDotDotGoesBack()
         {
-            for (int i = 0; i < 600 && !condition(); i++)
-                Thread.Sleep(100);
-            Assert.True(condition());
+            using (var t = new TestHost())
+            {
+                var wm = new TestWindowManager();
+                var top = MakeFolder(t, "top");
+                var sub = MakeFolder(t, Path.Combine("top", "sub"));
+                var commander = Open(t, wm, top, t.Dir);
+                var changes = new List<string>();
+                commander.OnFocusDirectoryChanged += () => changes.Add(commander.FocusDirectory);
+
+                commander.OnKey(TestHost.Key(ConsoleKey.Enter));
+                wm.Pump();
+                Assert.Equal(sub, commander.FocusDirectory);
+                commander.OnKey(TestHost.Key(ConsoleKey.Home));
+                commander.OnKey(TestHost.Key(ConsoleKey.Enter));
+                Assert.Equal(top, commander.FocusDirectory);
+                Assert.Equal(new[] { sub, top }, changes);
+            }
         }
 
         [Fact]
@@ -90,14 +67,14 @@ namespace garbedor.Tests
         {
             using (var t = new TestHost())
             {
-                var wm = new WindowManager();
+                var wm = new TestWindowManager();
                 var source = MakeFolder(t, "source", "a.txt", "b.txt");
                 var target = MakeFolder(t, "target");
                 var commander = Open(t, wm, source, target);
 
-                commander.OnKey(Key(ConsoleKey.F6));
+                commander.OnKey(TestHost.Key(ConsoleKey.F6));
 
-                WaitFor(() => Directory.GetFiles(target).Length == 1);
+                TestHost.WaitFor(() => Directory.GetFiles(target).Length == 1);
                 Assert.Single(Directory.GetFiles(source));
             }
         }
@@ -107,29 +84,19 @@ namespace garbedor.Tests
         {
             using (var t = new TestHost())
             {
-                var wm = new WindowManager();
+                var wm = new TestWindowManager();
                 var source = MakeFolder(t, "source", "a.txt", "b.txt");
                 var commander = Open(t, wm, source, t.Dir);
 
-                commander.OnKey(Key(ConsoleKey.F8));
-                Answer(t.Queue, ConsoleKey.N, 'n');
-                WaitFor(() => t.Text.ToString().Contains("(default is \"Y\"): n"));
+                commander.OnKey(TestHost.Key(ConsoleKey.F8));
+                t.Answer("n");
+                TestHost.WaitFor(() => t.Text.ToString().Contains("(default is \"Y\"): n"));
                 Assert.Equal(2, Directory.GetFiles(source).Length);
 
-                commander.OnKey(Key(ConsoleKey.F8));
-                Answer(t.Queue, ConsoleKey.Y, 'y');
-                WaitFor(() => Directory.GetFiles(source).Length == 1);
+                commander.OnKey(TestHost.Key(ConsoleKey.F8));
+                t.Answer("y");
+                TestHost.WaitFor(() => Directory.GetFiles(source).Length == 1);
             }
-        }
-
-        /// <summary>
-        /// Types the answer once the confirmation reads a line, then Enter.
-        /// </summary>
-        static void Answer(InputQueue queue, ConsoleKey key, char c)
-        {
-            for (int i = 0; i < 600 && !(queue.Focus != null && queue.Focus.OnKey(Key(key, c: c))); i++)
-                Thread.Sleep(100);
-            queue.Focus.OnKey(Key(ConsoleKey.Enter, c: '\r'));
         }
 
         [Fact]
@@ -137,13 +104,13 @@ namespace garbedor.Tests
         {
             using (var t = new TestHost())
             {
-                var wm = new WindowManager();
+                var wm = new TestWindowManager();
                 var source = MakeFolder(t, "source", "apple.txt", "grape.txt", "melon.txt");
                 var commander = Open(t, wm, source, t.Dir);
 
-                commander.OnKey(Key(ConsoleKey.F, control: true));
-                commander.OnKey(Key(ConsoleKey.P, c: 'p'));
-                commander.OnKey(Key(ConsoleKey.L, c: 'l'));
+                commander.OnKey(TestHost.Key(ConsoleKey.F, control: true));
+                commander.OnKey(TestHost.Key(ConsoleKey.P, c: 'p'));
+                commander.OnKey(TestHost.Key(ConsoleKey.L, c: 'l'));
                 wm.Pump();
 
                 commander.UpdateLayout();

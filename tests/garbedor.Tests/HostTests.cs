@@ -57,6 +57,22 @@ namespace garbedor.Tests
         }
 
         [Fact]
+        public void MissingMandatoryArrayParameterIsAskedOneElementAtATime()
+        {
+            using (var t = new TestHost())
+            {
+                var run = System.Threading.Tasks.Task.Run(() => t.Run("Get-Item"));
+                t.Answer(t.HistoryFile);
+                t.Answer("");
+
+                Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
+                var text = t.Text.ToString();
+                Assert.Contains("Path[0]: " + t.HistoryFile + "\nPath[1]:\n", text.Replace("&", ""));
+                Assert.Contains("Directory: " + t.Dir, text);
+            }
+        }
+
+        [Fact]
         public void ExitRaisesOnExitWithItsCode()
         {
             using (var t = new TestHost())

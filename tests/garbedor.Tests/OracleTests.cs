@@ -10,6 +10,22 @@ namespace garbedor.Tests
     public class OracleTests
     {
         [Fact]
+        public void ParameterNamesAndCommandsArePredicted()
+        {
+            using (var t = new TestHost())
+            {
+                var prediction = new InputPrediction(new Oracle(t.Host, t.History), t.Text);
+
+                var parameters = prediction.Query("Get-ChildItem -Rec", CancellationToken.None);
+                var commands = prediction.Query("Get-ChildI", CancellationToken.None);
+
+                Assert.True(parameters.Wait(TimeSpan.FromSeconds(60)) && commands.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Contains("Get-ChildItem -Recurse", parameters.Result.Select(i => i.Text));
+                Assert.Contains("Get-ChildItem", commands.Result.Select(i => i.Text));
+            }
+        }
+
+        [Fact]
         public void CdPredictsTheOtherFolderCommandsRanIn()
         {
             using (var t = new TestHost())

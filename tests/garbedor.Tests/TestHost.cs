@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Management.Automation.Runspaces;
+using System.Threading;
 using conlib;
+using Xunit;
 
 namespace garbedor.Tests
 {
@@ -40,9 +44,71 @@ namespace garbedor.Tests
             return task.Result;
         }
 
+        public static ConsoleKeyInfo Key(ConsoleKey key, bool shift = false, bool control = false, char c = '\0')
+        {
+            return new ConsoleKeyInfo(c, key, shift, false, control);
+        }
+
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 600 && !condition(); i++)
+                Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
+        /// <summary>
+        /// Types a line once the host reads one (PromptView gives its editor the queue's focus).
+        /// </summary>
+        public void Answer(string line)
+        {
+            var first = line.Length > 0 ? Key(0, c: line[0]) : Key(ConsoleKey.Enter, c: '\r');
+            for (int i = 0; i < 600 && !(Queue.Focus != null && Queue.Focus.OnKey(first)); i++)
+                Thread.Sleep(100);
+            foreach (var c in line.Skip(1))
+                Queue.Focus.OnKey(Key(0, c: c));
+            if (line.Length > 0)
+                Queue.Focus.OnKey(Key(ConsoleKey.Enter, c: '\r'));
+        }
+
         public void Dispose()
         {
             Host.SetShouldExit(0);
+        }
+    }
+}
+
+namespace garbedor.Tests
+{
+    /// <summary>
+    /// Runs what the windows post when the test pumps it; painting is done by the test.
+    /// </summary>
+    class TestWindowManager : IWindowManager
+    {
+        readonly Queue<Action> _Posted = new Queue<Action>();
+
+        public void Post(Action h)
+        {
+            lock (_Posted)
+                _Posted.Enqueue(h);
+        }
+
+        public void InvalidateWindow(Window invWnd)
+        {
+        }
+
+        public void Pump()
+        {
+            while (true)
+            {
+                Action h;
+                lock (_Posted)
+                {
+                    if (_Posted.Count == 0)
+                        return;
+                    h = _Posted.Dequeue();
+                }
+                h();
+            }
         }
     }
 }
