@@ -12,13 +12,7 @@ namespace garbedor.Tests
         public void CommandsRunInTheEnteredProcessUntilExitPSHostProcess()
         {
             var home = Directory.CreateTempSubdirectory("garbedor-home").FullName;
-            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "garbedor.dll"))
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            start.Environment["HOME"] = home;
-            using (var other = Process.Start(start))
+            using (var other = TestHost.StartProgram(home))
             using (var t = new TestHost())
             {
                 try

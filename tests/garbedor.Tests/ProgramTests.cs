@@ -22,14 +22,7 @@ namespace garbedor.Tests
             File.WriteAllText(Path.Combine(profileDir, "shutdown.ps1"), "Set-Content -Path (Join-Path $HOME 'stopped') -Value 1");
             var history = Path.Combine(profileDir, "ps.history");
 
-            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "garbedor.dll"))
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                WorkingDirectory = home,
-            };
-            start.Environment["HOME"] = home;
-            using (var program = Process.Start(start))
+            using (var program = TestHost.StartProgram(home))
             {
                 program.StandardInput.Write("\u0010Write-Output typed-command\r");
                 program.StandardInput.Flush();

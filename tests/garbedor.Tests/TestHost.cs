@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management.Automation.Runspaces;
@@ -42,6 +43,21 @@ namespace garbedor.Tests
             if (!task.Wait(TimeSpan.FromSeconds(60)))
                 throw new TimeoutException(cmd);
             return task.Result;
+        }
+
+        /// <summary>
+        /// The built program, its keys on standard input, in a new home folder.
+        /// </summary>
+        public static Process StartProgram(string home)
+        {
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "garbedor.dll"))
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                WorkingDirectory = home,
+            };
+            start.Environment["HOME"] = home;
+            return Process.Start(start);
         }
 
         public static ConsoleKeyInfo Key(ConsoleKey key, bool shift = false, bool control = false, char c = '\0')
