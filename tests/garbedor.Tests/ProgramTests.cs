@@ -32,7 +32,10 @@ namespace garbedor.Tests
                 program.StandardInput.Close();
                 var output = program.StandardOutput.ReadToEndAsync();
 
-                Assert.True(program.WaitForExit(60000), output.Result);
+                var exited = program.WaitForExit(60000);
+                if (!exited)
+                    program.Kill();
+                Assert.True(exited, output.Result);
                 Assert.Equal(0, program.ExitCode);
             }
 
