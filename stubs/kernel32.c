@@ -66,7 +66,6 @@ typedef struct {
 #define WINDOW_BUFFER_SIZE_EVENT 4
 #define ENABLE_PROCESSED_INPUT 1
 #define ENABLE_WINDOW_INPUT 8
-#define RIGHT_ALT 1
 #define LEFT_ALT 2
 #define LEFT_CTRL 8
 #define SHIFT 0x10

@@ -158,6 +158,7 @@ namespace garbedor
             if (!string.IsNullOrEmpty(message))
                 _TextTerm.WriteLine(message);
 
+            bool hasDefault = defaultChoice >= 0 && defaultChoice < choices.Count;
             var keys = new string[choices.Count];
             var labels = new string[choices.Count];
             var line = new StringBuilder();
@@ -169,14 +170,14 @@ namespace garbedor
                 keys[i] = amp >= 0 && amp + 1 < choices[i].Label.Length ? choices[i].Label.Substring(amp + 1, 1).ToUpper() : labels[i];
                 line.AppendFormat("[{0}] {1}  ", keys[i], labels[i]);
             }
-            if (defaultChoice >= 0 && defaultChoice < choices.Count)
+            if (hasDefault)
                 line.AppendFormat("(default is \"{0}\")", keys[defaultChoice]);
 
             while (true)
             {
                 _TextTerm.Write(line + ": ");
                 string input = ReadLine().Trim();
-                if (input.Length == 0 && defaultChoice >= 0 && defaultChoice < choices.Count)
+                if (input.Length == 0 && hasDefault)
                     return defaultChoice;
                 for (int i = 0; i < choices.Count; i++)
                 {
