@@ -150,9 +150,8 @@ namespace conlib
             {
                 return;
             }
-            // Selection end is inclusive in GetSelection, so this removes one character less than
-            // the selection spans.
-            UpdateUserText(_nSelectionStart, _nSelectionEnd - _nSelectionStart, "", true);
+            // Selection end is inclusive, as in GetSelection.
+            UpdateUserText(_nSelectionStart, _nSelectionEnd - _nSelectionStart + 1, "", true);
         }
 
         /// <summary>
@@ -340,11 +339,16 @@ namespace conlib
         /// </summary>
         public void SelectWordLeft()
         {
-            if (_nSelectionStart == -1)
+            // Selects character by character up to the word's start, so exactly the characters
+            // passed over are selected, as with SelectCharLeft.
+            int nFrom = _nCursor;
+            MoveWordLeft(null);
+            int nTo = _nCursor;
+            _nCursor = nFrom;
+            while (_nCursor > nTo)
             {
-                _nSelectionStart = _nSelectionEnd = _nCursor;
+                SelectCharLeft();
             }
-            MoveWordLeft(() => UpdateSelectionOnMove(-1));
         }
 
         /// <summary>
@@ -352,12 +356,14 @@ namespace conlib
         /// </summary>
         public void SelectWordRight()
         {
-            if (_nSelectionStart == -1)
+            int nFrom = _nCursor;
+            MoveWordRight(null);
+            int nTo = _nCursor;
+            _nCursor = nFrom;
+            while (_nCursor < nTo)
             {
-                _nSelectionStart = _nSelectionEnd = _nCursor;
+                SelectCharRight();
             }
-
-            MoveWordRight(() => UpdateSelectionOnMove(1));
         }
 
         /// <summary>

@@ -314,6 +314,8 @@ namespace conlib
 
         void CutClipboard()
         {
+            CopyClipboard();
+            _EditBuffer.DeleteSelection();
         }
 
         void PasteClipboard()

@@ -6,13 +6,56 @@ namespace garbedor.Tests
 {
     public class LineEditingTests
     {
+        static EditWindow Type(string text)
+        {
+            var edit = new EditWindow(new TestWindowManager(), new SmallRect(0, 0, 80, 5)) { ShowPrediction = false };
+            foreach (var c in text)
+                edit.OnKey(TestHost.Key(0, c: c));
+            return edit;
+        }
+
+        [Fact]
+        public void WordSelectionTakesWhatTheCursorPassesOverAndDeleteRemovesAllOfIt()
+        {
+            var edit = Type("abc def");
+            edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.RightArrow, shift: true, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.Y, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.V, control: true));
+            Assert.Equal("abc defdef", edit.DisplayText);
+
+            edit = Type("abc def ghi");
+            for (int i = 0; i < 3; i++)
+                edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow));
+            edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow, shift: true, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.Insert, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.RightArrow, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.RightArrow, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.V, control: true));
+            Assert.Equal("abc def ghidef ", edit.DisplayText);
+
+            edit = Type("abcdef");
+            edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow, shift: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow, shift: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.Delete));
+            Assert.Equal("abcd", edit.DisplayText);
+        }
+
+        [Fact]
+        public void CtrlXCutsTheSelection()
+        {
+            var edit = Type("abc def");
+            edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow, shift: true, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.X, control: true));
+            Assert.Equal("abc ", edit.DisplayText);
+            edit.OnKey(TestHost.Key(ConsoleKey.V, control: true));
+            Assert.Equal("abc def", edit.DisplayText);
+        }
+
         [Fact]
         public void SelectionIsCopiedPastedAndUndone()
         {
-            var edit = new EditWindow(new TestWindowManager(), new SmallRect(0, 0, 80, 5)) { ShowPrediction = false };
-            foreach (var c in "abc def")
-                edit.OnKey(TestHost.Key(0, c: c));
-
+            var edit = Type("abc def");
             edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow, control: true));
             edit.OnKey(TestHost.Key(ConsoleKey.RightArrow, shift: true));
             edit.OnKey(TestHost.Key(ConsoleKey.RightArrow, shift: true));
