@@ -176,7 +176,7 @@ namespace conlib
         {
             _EditBuffer.Clear(true);
             _HistoryIndex = -1;
-            _ShowPrediction = true;
+            ShowPrediction = true;
         }
 
         public event Action OnEditCompleted;
@@ -384,35 +384,35 @@ namespace conlib
             {
                 return;
             }
+            // Cancel the earlier query so its results are dropped when they arrive.
+            if (_InputPredictionCancelSource != null)
+            {
+                _InputPredictionCancelSource.Cancel();
+                _InputPredictionTask = null;
+                _InputPredictionCancelSource = null;
+            }
             if (text.Length == 0)
             {
                 _Prediction = null;
                 Repaint();
                 return;
             }
-            // Cancel the earlier query so its results are dropped when they arrive.
-            if (_InputPredictionTask != null)
-            {
-                _InputPredictionCancelSource.Cancel();
-                _InputPredictionTask = null;
-                _InputPredictionCancelSource = null;
-            }
-            _InputPredictionCancelSource = new CancellationTokenSource();
+            var cancel = _InputPredictionCancelSource = new CancellationTokenSource();
             // _InputPrediction must be set before any non-empty text is typed with predictions
             // shown.
             _InputPredictionTask = _InputPrediction.Query(text, _InputPredictionCancelSource.Token);
             _InputPredictionTask.ContinueWith((result) =>
             {
-                // The continuation runs off the UI thread; it reads the source field at run time,
-                // so it checks whichever query is newest.
-                if (_InputPredictionCancelSource.IsCancellationRequested || result.Result == null)
+                // The continuation runs off the UI thread and checks its own query's token;
+                // the posted action checks it again, as a cancel may come in between.
+                if (cancel.IsCancellationRequested || result.Result == null)
                 {
                     return;
                 }
                 _InputPredictionTask = null;
                 // The window is changed only on the window manager's thread.
                 WinMan.Post(() => {
-                    if (!_ShowPrediction)
+                    if (!_ShowPrediction || cancel.IsCancellationRequested)
                     {
                         return;
                     }

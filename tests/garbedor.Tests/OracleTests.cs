@@ -1,14 +1,63 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
+using conlib;
 using garbedor.oracle;
+using garbedor.PredictionResult;
 using Xunit;
 
 namespace garbedor.Tests
 {
     public class OracleTests
     {
+        /// <summary>
+        /// Answers each query with the line and " -Verbose" when the test says so.
+        /// </summary>
+        class LatePrediction : IInputPredictionQuery
+        {
+            public readonly List<(string, TaskCompletionSource<IEnumerable<IPredictionItem>>)> Pending = new();
+
+            public Task<IEnumerable<IPredictionItem>> Query(string line, CancellationToken cancelToken, bool debugOut = false)
+            {
+                var answer = new TaskCompletionSource<IEnumerable<IPredictionItem>>();
+                Pending.Add((line, answer));
+                return answer.Task;
+            }
+
+            public void AnswerAll()
+            {
+                foreach (var (line, answer) in Pending)
+                    answer.SetResult(new IPredictionItem[] { new HeadItem(line + " -Verbose") });
+                Pending.Clear();
+            }
+        }
+
+        [Fact]
+        public void APredictionThatAnswersAfterTheLineWasClearedIsDropped()
+        {
+            var wm = new TestWindowManager();
+            var prediction = new LatePrediction();
+            var edit = new EditWindow(wm, new SmallRect(0, 0, 80, 5)) { InputPrediction = prediction };
+            edit.UpdateLayout();
+            foreach (var c in "Get-Date")
+                edit.OnKey(TestHost.Key(0, c: c));
+            edit.ShowPrediction = false;
+            edit.Clear();
+
+            prediction.AnswerAll();
+            Thread.Sleep(500);
+            wm.Pump();
+            Assert.Equal("", edit.DisplayText);
+
+            foreach (var c in "Get-Chi")
+                edit.OnKey(TestHost.Key(0, c: c));
+            prediction.AnswerAll();
+            TestHost.WaitFor(() => { wm.Pump(); return edit.DisplayText == "Get-Chi -Verbose"; });
+        }
+
         [Fact]
         public void ParameterNamesAndCommandsArePredicted()
         {
