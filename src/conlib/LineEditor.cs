@@ -160,9 +160,11 @@ namespace conlib
             {
                 _TextTerm.CursorPos = new Coord(0, (short)(_EndPos.Y + 1));
             }
-            _TaskSource.SetResult(_EditBuffer.DisplayText);
-            // Cleared after SetResult so that later keys are ignored until the next ReadLine.
+            // Cleared before SetResult so that later keys are ignored until the next ReadLine,
+            // which the reader may start as soon as it has the result.
+            var taskSource = _TaskSource;
             _TaskSource = null;
+            taskSource.SetResult(_EditBuffer.DisplayText);
         }
         private void CopyClipboard()
         {
