@@ -400,15 +400,16 @@ namespace conlib
             if (!fChanged)
                 return false;
 
-            // With Shift held, the selection of each item from the lower index up to, but not
-            // including, the higher index is toggled rather than set. Passing over the same items
-            // again flips them back.
+            // With Shift held, the selection of each item the cursor leaves is toggled rather
+            // than set: moving down, from the lower index up to, but not including, the higher;
+            // moving up, the other way. Passing over the same items again flips them back.
             if (keyRecord.Modifiers.HasFlag(ConsoleModifiers.Shift))
             {
                 int n1 = Math.Min(n, this._nCurrentItem);
                 int n2 = Math.Max(n, this._nCurrentItem);
+                int nUp = n < this._nCurrentItem ? 1 : 0;
 
-                for (int i = n1; i < n2; i++)
+                for (int i = n1 + nUp; i < n2 + nUp; i++)
                 {
                     IListItem item = this._Source.GetItem(i);
                     if (item != null)

@@ -63,6 +63,25 @@ namespace garbedor.Tests
         }
 
         [Fact]
+        public void ShiftUpAndShiftDownSelectTheEntriesTheCursorLeaves()
+        {
+            using (var t = new TestHost())
+            {
+                var wm = new TestWindowManager();
+                var panel = new FileListWindow(wm, new SmallRect(0, 0, 60, 17));
+                panel.Navigate(MakeFolder(t, "source", "a1.txt", "b2.txt", "c3.txt"));
+                wm.Pump();
+
+                panel.OnKey(TestHost.Key(ConsoleKey.DownArrow));
+                panel.OnKey(TestHost.Key(ConsoleKey.DownArrow, shift: true));
+                panel.OnKey(TestHost.Key(ConsoleKey.DownArrow, shift: true));
+                panel.OnKey(TestHost.Key(ConsoleKey.UpArrow, shift: true));
+
+                Assert.Equal(new[] { "a1.txt", "b2.txt", "c3.txt" }, panel.SelectedItems.Select(i => i.Name).OrderBy(n => n));
+            }
+        }
+
+        [Fact]
         public void F6MovesTheSelectedFileToTheOtherPanelsFolder()
         {
             using (var t = new TestHost())
