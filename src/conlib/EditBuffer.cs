@@ -339,16 +339,8 @@ namespace conlib
         /// </summary>
         public void SelectWordLeft()
         {
-            // Selects character by character up to the word's start, so exactly the characters
-            // passed over are selected, as with SelectCharLeft.
             int nFrom = _nCursor;
-            MoveWordLeft(null);
-            int nTo = _nCursor;
-            _nCursor = nFrom;
-            while (_nCursor > nTo)
-            {
-                SelectCharLeft();
-            }
+            MoveWordLeft(() => SelectPassedOver(nFrom));
         }
 
         /// <summary>
@@ -357,9 +349,21 @@ namespace conlib
         public void SelectWordRight()
         {
             int nFrom = _nCursor;
-            MoveWordRight(null);
+            MoveWordRight(() => SelectPassedOver(nFrom));
+        }
+
+        /// <summary>
+        /// Selects what the cursor passed over since nFrom one character at a time, so a word
+        /// move selects exactly as the character moves do.
+        /// </summary>
+        void SelectPassedOver(int nFrom)
+        {
             int nTo = _nCursor;
             _nCursor = nFrom;
+            while (_nCursor > nTo)
+            {
+                SelectCharLeft();
+            }
             while (_nCursor < nTo)
             {
                 SelectCharRight();
