@@ -20,6 +20,13 @@ int32_t CloseClipboard(void)
     return 1;
 }
 
+int32_t EmptyClipboard(void)
+{
+    for (int i = 0; i < FORMATS; i++)
+        g_data[i] = NULL;
+    return 1;
+}
+
 void *GetClipboardData(uint32_t format)
 {
     return format < FORMATS ? g_data[format] : NULL;

@@ -23,6 +23,8 @@ namespace conlib
 		[DllImport("user32.dll", ExactSpelling = true)]
 		private static extern bool CloseClipboard();
 		[DllImport("user32.dll", ExactSpelling = true)]
+		private static extern bool EmptyClipboard();
+		[DllImport("user32.dll", ExactSpelling = true)]
 		private static extern IntPtr GetClipboardData(uint uFormat);
 		[DllImport("user32.dll", ExactSpelling = true)]
 		private static extern IntPtr SetClipboardData(uint uFormat, IntPtr hMem);
@@ -31,6 +33,12 @@ namespace conlib
 		{
 			OpenClipboard(IntPtr.Zero);
 			IntPtr pdata = GetClipboardData(CF_UNICODETEXT);
+			// Without Unicode text on the clipboard there is nothing to paste.
+			if (pdata == IntPtr.Zero)
+			{
+				CloseClipboard();
+				return "";
+			}
 			// GlobalSize is in bytes, and UTF-16 uses two bytes per char. For example, 12 bytes
 			// gives 6 chars.
 			UIntPtr datalen = GlobalSize(pdata);
@@ -52,7 +60,13 @@ namespace conlib
 
 		public static void SetData(string s)
 		{
-			OpenClipboard(IntPtr.Zero);
+			// Nothing is allocated while another program holds the clipboard open. The other
+			// formats of the old contents are dropped, so no program pastes them.
+			if (!OpenClipboard(IntPtr.Zero))
+			{
+				return;
+			}
+			EmptyClipboard();
 			var data = s.ToCharArray();
 			var end = new[] { '\0' };
 			// One extra char for the terminator: "abc" needs 8 bytes. Clipboard memory must be

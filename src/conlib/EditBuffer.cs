@@ -150,8 +150,11 @@ namespace conlib
             {
                 return;
             }
-            // Selection end is inclusive, as in GetSelection.
-            UpdateUserText(_nSelectionStart, _nSelectionEnd - _nSelectionStart + 1, "", true);
+            // Selection end is inclusive, as in GetSelection. The cursor goes to where the
+            // selection began, inside the shortened text.
+            int nStart = _nSelectionStart;
+            UpdateUserText(nStart, _nSelectionEnd - nStart + 1, "", true);
+            _nCursor = nStart;
         }
 
         /// <summary>
@@ -252,9 +255,9 @@ namespace conlib
 
         private void MoveWordRight(Action func)
         {
-            // Returns when the cursor is on the last character, not when it is past it; at the
-            // very end the search below runs and keeps the cursor at the end.
-            if (_nCursor == _DisplayText.Length - 1 || _DisplayText.Length == 0)
+            // At the end of the line or on an empty line the cursor stays put and the selection
+            // callback is not run.
+            if (_nCursor == _DisplayText.Length || _DisplayText.Length == 0)
             {
                 return;
             }
@@ -300,12 +303,14 @@ namespace conlib
             }
 
             // Restores text and cursor; the commit point follows the restored user text, so the
-            // next edit does not take the display text for new data. The selection is left as is.
+            // next edit does not take the display text for new data. The selection is dropped, as
+            // it may lie past the restored text.
             var ue = _UndoStack.Pop();
             _UserText = ue.UserText;
             _DisplayText = ue.DisplayText;
             _nCursor = ue.Cursor;
             _nCommit = _UserText.Length;
+            ResetSelection();
         }
         /// <summary>
         /// Clear undo data stack.
@@ -481,13 +486,15 @@ namespace conlib
 
         /// <summary>
         /// Matches user text characters in order, ignoring case, inside the display text. Example:
-        /// user "gc" in display "Get-Child" matches G at 0 and C at 4, so the commit point is 4.
+        /// user "gc" in display "Get-Child" matches G at 0 and C at 4, so the commit point is 5,
+        /// just past the last match.
         /// </summary>
         void UpdateDisplayText()
         {
             int i;
             int j = 0;
-            for (i = 0; i < _UserText.Length; i++)
+            // j moves past each match, so each user character takes its own display character.
+            for (i = 0; i < _UserText.Length; i++, j++)
             {
                 for (; j < _DisplayText.Length; j++)
                 {

@@ -409,13 +409,14 @@ namespace conlib
                 {
                     return;
                 }
-                _InputPredictionTask = null;
-                // The window is changed only on the window manager's thread.
+                // The window and the query fields are changed only on the window manager's
+                // thread.
                 WinMan.Post(() => {
                     if (!_ShowPrediction || cancel.IsCancellationRequested)
                     {
                         return;
                     }
+                    _InputPredictionTask = null;
                     if (result != null)
                     {
                         if (_Prediction == null)

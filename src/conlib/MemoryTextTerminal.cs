@@ -269,7 +269,7 @@ namespace conlib
                 OnScreenUpdated();
             }
         }
-        public string ToString()
+        public override string ToString()
         {
             var sb = new StringBuilder();
             short priorColor = StockObjects.NormalText;
@@ -303,13 +303,20 @@ namespace conlib
             return sb.ToString();
         }
         /// <summary>
-        /// Grows the list with blank rows at the current width, up to and including row y.
+        /// Grows the list with blank rows at the current width, up to and including row y. Row y
+        /// is widened if it was made before the width grew, so writes up to the width fit.
         /// </summary>
         private CharInfo[] GetLine(int y)
         {
             while (y >= _Back.Count)
             {
                 _Back.Add(new CharInfo[_Width]);
+            }
+            if (_Back[y].Length < _Width)
+            {
+                var row = _Back[y];
+                Array.Resize(ref row, _Width);
+                _Back[y] = row;
             }
             return _Back[y];
         }

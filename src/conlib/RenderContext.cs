@@ -220,7 +220,7 @@ namespace conlib
             {
                 Left = (short)(_rcDraw.Left + rc.Left),
                 Top = (short)(_rcDraw.Top + rc.Top),
-                Right = (short)Math.Min(_rcDraw.Left + rc.W, _Width),
+                Right = (short)Math.Min(_rcDraw.Left + rc.Left + rc.W, _Width),
                 H = rc.H
             };
         }

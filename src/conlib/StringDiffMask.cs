@@ -17,7 +17,8 @@ namespace conlib
             var mask = new bool[a1.Length];
             int i = 0;
             int j = 0;
-            for (i = 0; i < a2.Length; i++)
+            // j moves past each match, so a repeated character matches the next occurrence.
+            for (i = 0; i < a2.Length; i++, j++)
             {
                 for (; j < a1.Length; j++)
                 {

@@ -303,6 +303,7 @@ namespace conlib
             {
                 this._Source = value;
                 _nCurrentItem = 0;
+                _nFirstVisibleItem = 0;
                 Post(() =>
                     {
                         if (this._Source.GetItem(0) != null)
@@ -363,11 +364,11 @@ namespace conlib
                     if (_cColumns > 1)
                     {
                         // This moves back one column's worth of rows (the client height), clamped
-                        // to item 0.
+                        // to item 0; the view scrolls back by as many items.
                         n = _rcClient.H < _nCurrentItem ? _nCurrentItem - _rcClient.H : 0;
                         if (n < _nFirstVisibleItem)
                         {
-                            this._nFirstVisibleItem = _nCurrentItem - n;
+                            this._nFirstVisibleItem = _nFirstVisibleItem - (_nCurrentItem - n);
                             this._nFirstVisibleItem = Math.Max(0, this._nFirstVisibleItem);
                         }
                         fRepaint = true;
@@ -379,6 +380,9 @@ namespace conlib
                     if (_cColumns > 1)
                     {
                         n = _nCurrentItem + _rcClient.H;
+                        // Past the last item the cursor stops on the last one.
+                        while (n > _nCurrentItem && this._Source.GetItem(n) == null)
+                            n--;
                         if (n >= _nFirstVisibleItem + _cVisibleItems)
                             _nFirstVisibleItem = _nFirstVisibleItem + n - _nCurrentItem;
                         fRepaint = true;
@@ -585,7 +589,7 @@ namespace conlib
                         for (var l = rgLine.Count; l <= i; l++)
                         {
                             CharInfo[] rgLine1 = new CharInfo[_Csbi.dwSize.X];
-                            Array.Copy(buffer, i * _Csbi.dwSize.X, rgLine1, 0, _Csbi.dwSize.X);
+                            Array.Copy(buffer, l * _Csbi.dwSize.X, rgLine1, 0, _Csbi.dwSize.X);
                             rgLine.Add(rgLine1);
                         }
                     }

@@ -82,6 +82,40 @@ namespace garbedor.Tests
         }
 
         [Fact]
+        public void RightStopsOnTheLastEntryLeftScrollsBackAndANewFolderShowsFromTheTop()
+        {
+            using (var t = new TestHost())
+            {
+                var wm = new TestWindowManager();
+                var panel = new FileListWindow(wm, new SmallRect(0, 0, 60, 17));
+                panel.UpdateLayout();
+                panel.Navigate(MakeFolder(t, "many", Enumerable.Range(0, 60).Select(i => i + ".txt").ToArray()));
+                wm.Pump();
+                Func<string> firstShown = () =>
+                {
+                    var ctx = new RenderContext(null, 0, 17, 60);
+                    panel.OnPaint(ctx);
+                    var row = new CharInfo[60];
+                    ctx.ReadRow(1, row);
+                    return new string(row.Skip(1).Take(2).Select(c => c.Char.UnicodeChar).ToArray());
+                };
+                for (int i = 0; i < 6; i++)
+                    panel.OnKey(TestHost.Key(i < 3 ? ConsoleKey.RightArrow : ConsoleKey.LeftArrow));
+                Assert.Equal("..", firstShown());
+
+                for (int i = 0; i < 3; i++)
+                    panel.OnKey(TestHost.Key(ConsoleKey.RightArrow));
+                var sub = MakeFolder(t, Path.Combine("one", "sub"));
+                panel.Navigate(Path.GetDirectoryName(sub));
+                wm.Pump();
+                Assert.Equal("..", firstShown());
+                panel.OnKey(TestHost.Key(ConsoleKey.RightArrow));
+                panel.OnKey(TestHost.Key(ConsoleKey.Enter));
+                Assert.Equal(sub, panel.Dir);
+            }
+        }
+
+        [Fact]
         public void F6MovesTheSelectedFileToTheOtherPanelsFolder()
         {
             using (var t = new TestHost())

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using conlib;
 using Xunit;
 
@@ -39,6 +40,13 @@ namespace garbedor.Tests
             edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow, shift: true));
             edit.OnKey(TestHost.Key(ConsoleKey.Delete));
             Assert.Equal("abcd", edit.DisplayText);
+
+            edit = Type("abc def");
+            edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.RightArrow, shift: true, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.Delete));
+            edit.OnKey(TestHost.Key(0, c: 'x'));
+            Assert.Equal("abc x", edit.DisplayText);
         }
 
         [Fact]
@@ -71,6 +79,27 @@ namespace garbedor.Tests
             edit.OnKey(TestHost.Key(ConsoleKey.Delete));
             edit.OnKey(TestHost.Key(ConsoleKey.Backspace));
             Assert.Equal("bc def", edit.DisplayText);
+
+            edit = Type("abc");
+            edit.OnKey(TestHost.Key(ConsoleKey.V, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow, shift: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.LeftArrow, shift: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.Z, control: true));
+            edit.OnKey(TestHost.Key(ConsoleKey.Y, control: true));
+            Assert.Equal("abc", edit.DisplayText);
+        }
+
+        [Fact]
+        public void TypedTextIsPaintedInTheTextColourThroughARepeatedLetter()
+        {
+            var edit = Type("Get-Process");
+            edit.PredictionTextColor = 0x1F;
+            edit.UpdateLayout();
+            var ctx = new RenderContext(null, 0, 5, 80);
+            edit.OnPaint(ctx);
+            var row = new CharInfo[80];
+            ctx.ReadRow(0, row);
+            Assert.All(row.Take(11), c => Assert.Equal(edit.TextColor, c.Attributes));
         }
     }
 }

@@ -10,7 +10,8 @@ namespace garbedor.Tests
     {
         /// <summary>
         /// The built program, its keys on standard input through the console stand-in: Ctrl+P
-        /// turns predictions off, then a command, then exit.
+        /// turns predictions off, Ctrl+V pastes from the empty clipboard, then a command, then
+        /// exit.
         /// </summary>
         [Fact]
         public void ProgramRunsTypedCommandsAndEndsOnExit()
@@ -24,7 +25,7 @@ namespace garbedor.Tests
 
             using (var program = TestHost.StartProgram(home))
             {
-                program.StandardInput.Write("\u0010Write-Output typed-command\r");
+                program.StandardInput.Write("\u0010\u0016Write-Output typed-command\r");
                 program.StandardInput.Flush();
                 for (int i = 0; i < 600 && !(File.Exists(history) && File.ReadAllText(history).Contains("typed-command")); i++)
                     Thread.Sleep(100);

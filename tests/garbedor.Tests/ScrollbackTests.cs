@@ -35,5 +35,33 @@ namespace garbedor.Tests
             Assert.Equal("line 20", top(ConsoleKey.PageDown, true));
             Assert.Equal("line 51", top(ConsoleKey.End, true));
         }
+
+        static string Text(CharInfo[] row)
+        {
+            return new string(row.Select(c => c.Char.UnicodeChar).ToArray()).TrimEnd('\0', ' ');
+        }
+
+        [Fact]
+        public void ANativeProgramsScreenComesBackRowByRow()
+        {
+            var screen = new ScreenBuffer(20, 10);
+            var ctx = screen.StartRender(0, 10);
+            foreach (var (y, text) in new[] { (0, "a"), (2, "b") })
+                ctx.CopyRow(y, text.Select(c => new CharInfo { Char = { UnicodeChar = c } }).Concat(new CharInfo[19]).ToArray());
+            screen.EndRender(ctx);
+
+            Assert.Equal(new[] { "a", "", "b" }, screen.ReadContent().Select(Text));
+        }
+
+        [Fact]
+        public void AfterTheTerminalWidensTheCurrentRowTakesTheNewWidth()
+        {
+            var term = new MemoryTextTerminal(10, 100);
+            term.Write("abc");
+            term.SetBufferWidth(20);
+            term.Write("0123456789xyz");
+
+            Assert.Equal("abc0123456789xyz", Text(term.GetLineByIndex(0)));
+        }
     }
 }
