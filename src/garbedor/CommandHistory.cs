@@ -362,6 +362,8 @@ namespace garbedor
         {
             var bytes = Encoding.UTF8.GetBytes(entry);
 
+            // Appended at the file's end, past what other instances have written since.
+            _File.Seek(0, SeekOrigin.End);
             _File.Write(bytes, 0, bytes.Length);
             // The CRLF terminator is what LoadFile splits on.
             _File.Write(_EolBytes, 0, _EolBytes.Length);

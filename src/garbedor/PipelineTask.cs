@@ -137,12 +137,18 @@ namespace garbedor
                 // Invoke is synchronous. Null Input is replaced by an empty array.
                 output = _pipeline.Invoke((Input != null) ? Input : EmptyArray);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // A pipeline that fails before it runs reaches no end state, so the task completes
+                // here with the exception as its failure.
+                if (!_pipeline.PipelineStateInfo.IsDone() && OnComplete != null)
+                    OnComplete(new PipelineExecutionResult(null, null, e, PipelineState.Failed, false));
             }
 
             if (_RunSpace.RunspaceIsRemote)
                 OnPipelineStateChanged(_pipeline, _pipeline.PipelineStateInfo, output);
+            // Its results are handed on by now.
+            _pipeline.Dispose();
         }
 
 

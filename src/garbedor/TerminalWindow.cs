@@ -130,8 +130,8 @@ namespace garbedor
 
                 if (curBookmark == -1 || curBookmark + 1 == _Bookmarks.Count)
                 {
-                    // Can go negative when content is shorter than the window.
-                    _StartLine = _TextTerm.LineCount - _rcWindow.H;
+                    // Never below 0, when content is shorter than the window.
+                    _StartLine = Math.Max(0, _TextTerm.LineCount - _rcWindow.H);
                 }
                 else
                 {

@@ -86,7 +86,7 @@ namespace garbedor
                     else if (result.InnerException is FormatException || result.InnerException is OverflowException)
                         _TextTerm.WriteLine(String.Format("Cannot recognize \"{0}\" as a {1} due to a format error.", input, type.FullName));
                     else
-                        return PSObject.AsPSObject(string.Empty);
+                        _TextTerm.WriteLine(result.Message);
                 }
                 else
                 {
@@ -187,7 +187,7 @@ namespace garbedor
             }
         }
 
-        private string ReadLine()
+        internal string ReadLine()
         {
             // The previous key handler is restored after the read, so the caller's focus is
             // unaffected.
@@ -258,13 +258,13 @@ namespace garbedor
 
         public override string ReadLine()
         {
-            // Reads from the process console, not from the terminal's input queue.
-            return System.Console.ReadLine();
+            // Reads a line on the terminal through the input queue, as Prompt does.
+            return new PromptView(_TextTerm, _InputQueue).ReadLine();
         }
 
         public override SecureString ReadLineAsSecureString()
         {
-            string line = System.Console.ReadLine();
+            string line = new PromptView(_TextTerm, _InputQueue).ReadLine();
             var str = new SecureString();
             for (int i = 0; i < line.Length; i++)
             {

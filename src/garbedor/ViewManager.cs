@@ -161,20 +161,27 @@ namespace garbedor
                 });
             };
 
-            // Runs on the caller's thread; input is paused before switching so keys reach the
+            // Switches on the queue thread, which paints, while the caller waits, so the program
+            // starts on its own screen; input is paused before switching so keys reach the
             // external program, and resumed before switching back.
             host.OnExecuteApp += (exec) =>
             {
-                if (exec)
+                var switched = new System.Threading.ManualResetEventSlim();
+                Post(() =>
                 {
-                    _Queue.PauseInput();
-                    SetScreen(ScreenId.ExtenalScreen);
-                }
-                else
-                {
-                    _Queue.ResumeInput();
-                    SetScreen(ScreenId.UIScreen);
-                }
+                    if (exec)
+                    {
+                        _Queue.PauseInput();
+                        SetScreen(ScreenId.ExtenalScreen);
+                    }
+                    else
+                    {
+                        _Queue.ResumeInput();
+                        SetScreen(ScreenId.UIScreen);
+                    }
+                    switched.Set();
+                });
+                switched.Wait();
             };
         }
 

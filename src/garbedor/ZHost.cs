@@ -30,9 +30,8 @@ namespace garbedor
 
             try
             {
-                // Single throws on no match and also on more than one match, so duplicate entries
-                // in the list make the command recorded again.
-                var match = _HistoryIgnoreList.Single(s => string.Compare(s, cmd, true) == 0);
+                // First throws on no match, and takes the first of entries listed twice.
+                var match = _HistoryIgnoreList.First(s => string.Compare(s, cmd, true) == 0);
             }
             catch (Exception)
             {

@@ -29,5 +29,18 @@ namespace garbedor.Tests
             Assert.Equal(new[] { "Get-Date", "'a'", "cd /two", "'b'", "'c'" }, Commands(history));
             Assert.Equal(Commands(history), Commands(new CommandHistory(file)));
         }
+
+        [Fact]
+        public void TwoInstancesSharingTheFileKeepEachOthersEntries()
+        {
+            var file = Path.Combine(Directory.CreateTempSubdirectory("garbedor").FullName, "ps.history");
+            var first = new CommandHistory(file);
+            var second = new CommandHistory(file);
+
+            first.Add("'a'", new ZHostCommandContext { TargetDir = "/one" });
+            second.Add("'b'", new ZHostCommandContext { TargetDir = "/one" });
+
+            Assert.Equal(new[] { "'a'", "'b'" }, Commands(new CommandHistory(file)));
+        }
     }
 }

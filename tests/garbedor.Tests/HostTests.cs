@@ -53,6 +53,22 @@ namespace garbedor.Tests
                 Assert.True(t.Host.Execute(task).Wait(TimeSpan.FromSeconds(60)));
 
                 Assert.Contains(output.ExactCommandCompletion, c => c.CompletionText == "Get-ChildItem");
+
+                t.Run("'pos=' + (Get-CompletionResult 'echo ab ab').InputCompletionPos");
+                Assert.Contains("pos=8", t.Text.ToString());
+            }
+        }
+
+        [Fact]
+        public void ReadHostReadsTheLineTypedOnTheTerminal()
+        {
+            using (var t = new TestHost())
+            {
+                var run = System.Threading.Tasks.Task.Run(() => t.Run("'got ' + (Read-Host)"));
+                t.Answer("typed");
+
+                Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
+                Assert.Contains("got typed", t.Text.ToString());
             }
         }
 

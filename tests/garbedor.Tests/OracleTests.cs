@@ -67,10 +67,12 @@ namespace garbedor.Tests
 
                 var parameters = prediction.Query("Get-ChildItem -Rec", CancellationToken.None);
                 var commands = prediction.Query("Get-ChildI", CancellationToken.None);
+                var piped = prediction.Query("Get-Date | Sort-Obj", CancellationToken.None);
 
-                Assert.True(parameters.Wait(TimeSpan.FromSeconds(60)) && commands.Wait(TimeSpan.FromSeconds(60)));
+                Assert.True(parameters.Wait(TimeSpan.FromSeconds(60)) && commands.Wait(TimeSpan.FromSeconds(60)) && piped.Wait(TimeSpan.FromSeconds(60)));
                 Assert.Contains("Get-ChildItem -Recurse", parameters.Result.Select(i => i.Text));
                 Assert.Contains("Get-ChildItem", commands.Result.Select(i => i.Text));
+                Assert.Contains("Get-Date | Sort-Object", piped.Result.Select(i => i.Text));
             }
         }
 

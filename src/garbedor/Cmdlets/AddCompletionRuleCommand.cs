@@ -15,7 +15,7 @@ namespace garbedor.cmdlets
 			HelpMessage = "Pattern")]
 		public string Pattern { get; set; }
 
-		[Parameter(Position = 0, Mandatory = true, ValueFromPipeline = true,
+		[Parameter(Position = 1, Mandatory = true, ValueFromPipeline = true,
 			HelpMessage = "Command")]
 		public string Command { get; set; }
 

@@ -51,17 +51,18 @@ namespace garbedor.cmdlets
 
 			var last = FindLastCommandIndex(token0);
 			var output = new CompletionResultOutput();
-			// Completes the whole input as a command or file name in two cases: no command name
-			// was found, or the command name is the last token before EndOfInput. && binds tighter
-			// than ||.
+			// Completes as a command or file name in two cases: no command name was found, and the
+			// whole input is completed, or the command name is the last token before EndOfInput,
+			// and that name is completed from where it starts. && binds tighter than ||.
 			if (last == -1 || last + 1 < token0.Length && token0[last + 1].Kind == TokenKind.EndOfInput)
 			{
-				output.InputCompletionPos = 0;
-				output.ExactFileCompletion = CompletionCompleters.CompleteFilename(Input);
-				output.ExactCommandCompletion = CompletionCompleters.CompleteCommand(Input);
+				var name = last == -1 ? Input : token0[last].Text;
+				output.InputCompletionPos = last == -1 ? 0 : token0[last].Extent.StartOffset;
+				output.ExactFileCompletion = CompletionCompleters.CompleteFilename(name);
+				output.ExactCommandCompletion = CompletionCompleters.CompleteCommand(name);
 				// The "?*" prefix requires at least one character before the typed text, so this
 				// finds commands whose names contain the input past their start.
-				output.FuzzyCommandCompletion = CompletionCompleters.CompleteCommand("?*" + Input);
+				output.FuzzyCommandCompletion = CompletionCompleters.CompleteCommand("?*" + name);
 			}
 			else if (token0.Length >= 3)
 			{
@@ -69,8 +70,8 @@ namespace garbedor.cmdlets
 				// [cd, Win, EndOfInput], so the word is "Win". Fewer than three tokens leaves
 				// every completion null.
 				var word = token0[token0.Length - 2].Text;
-				// IndexOf returns -1 when the word is not found; Max clamps that to 0.
-				output.InputCompletionPos = Math.Max(Input.IndexOf(word), 0);
+				// The word is replaced from where its token starts.
+				output.InputCompletionPos = token0[token0.Length - 2].Extent.StartOffset;
 				output.ExactFileCompletion = CompletionCompleters.CompleteFilename(word);
 			}
 

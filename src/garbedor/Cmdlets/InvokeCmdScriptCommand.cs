@@ -15,7 +15,7 @@ namespace garbedor.cmdlets
 			HelpMessage = "Input string")]
 		public string File { get; set; }
 
-		[Parameter(Position = 0, Mandatory = false, ValueFromPipeline = true,
+		[Parameter(Position = 1, Mandatory = false, ValueFromPipeline = true,
 			HelpMessage = "Input string")]
 		public string Script { get; set; }
 

@@ -53,16 +53,15 @@ namespace garbedor.oracle
             double maxWeigth = 0;
             foreach (var hg in groupedEntries)
             {
+                // At most maxItems items are returned, each counted toward max and total.
+                if (count >= maxItems)
+                    break;
                 var item = new PredictionItem
                 {
                     CompletionText = hg.Key,
                     Probability = hg.Count()
                 };
                 items.Add(item);
-                // The check comes after Add, so up to maxItems + 1 items are returned. The extra
-                // one does not count toward max or total.
-                if (count >= maxItems)
-                    break;
 
                 maxWeigth = Math.Max(item.Probability, maxWeigth);
                 totalWeigth += item.Probability;

@@ -159,8 +159,8 @@ namespace garbedor.oracle
         public Task<IEnumerable<PredictionItem>> Compute(Context ctx, CancellationToken cancelToken, bool debugOut)
         {
             var taskSource = new TaskCompletionSource<IEnumerable<PredictionItem>>();
-            // History results are capped at 5 (plus the extra one HistoryOracle allows) and
-            // computed synchronously before the shell query starts.
+            // History results are capped at 5 and computed synchronously before the shell query
+            // starts.
             var historyItems = this._HistoryOracle.Compute(ctx, 5, debugOut);
             var combinedRes = (IEnumerable<PredictionItem>)historyItems;
             // cd targets from the history; null when the command is not cd.
